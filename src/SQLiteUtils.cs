@@ -387,9 +387,11 @@ namespace TELRAVIK.VLM.DatabaseCommon
         /// </summary>
         public static void ShrinkDatabase(ISQLiteConnection connection)
         {
-            var cmd = connection.CreateCommand();
-            cmd.CommandText = "VACUUM;";
-            cmd.ExecuteNonQuery();
+            using (var cmd = connection.CreateCommand())
+            {
+                cmd.CommandText = "VACUUM;";
+                cmd.ExecuteNonQuery();
+            }
         }
 
         #region Private Methods
