@@ -122,7 +122,7 @@ namespace TELRAVIK.VLM.Licensing.Tests
         public void GetNewConnection_OpensForLicensingAndRefusesOthers()
         {
             var path = PrimaryIn();
-            Assert.Equal(22L, Rows(path, "SELECT count(*) FROM sqlite_master WHERE type='table'").Single()[0]);
+            Assert.Equal(22, TableCount(path));
 
             Assert.Throws<UnauthorizedAccessException>(() => Outsider.Caller.Open(path));
             var outsiderPath = Path.Combine(folder, "outsider.dat");
