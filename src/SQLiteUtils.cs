@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data.SQLite;
-using System.Data.Common;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -9,7 +8,6 @@ using System.Globalization;
 using System.Reflection;
 using Microsoft.Win32;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 
 namespace TELRAVIK.VLM.DatabaseCommon
 {
@@ -167,7 +165,7 @@ namespace TELRAVIK.VLM.DatabaseCommon
 
                     // The primary gets a new random id, with its oldest end date set to now and
                     // its newest end date left null.
-                    InsertDatabaseInfoRecord(cmd, Guid.NewGuid(), DateTime.UtcNow, null, SQLiteUtils.DatabaseType.Primary);
+                    InsertDatabaseInfoRecord(cmd, Guid.NewGuid(), DateTime.UtcNow, null, DatabaseType.Primary);
 
                     // InsertDatabaseInfoRecord leaves its five parameters on the command, and
                     // clearing them keeps them out of the next statement.
@@ -221,7 +219,7 @@ namespace TELRAVIK.VLM.DatabaseCommon
 
                 // Both the oldest and newest end dates are set to the archive's NewestEndDate, so
                 // a fresh archive spans a single date.
-                InsertDatabaseInfoRecord(cmd, databaseInfo.Id, databaseInfo.NewestEndDate, databaseInfo.NewestEndDate, SQLiteUtils.DatabaseType.Archive);
+                InsertDatabaseInfoRecord(cmd, databaseInfo.Id, databaseInfo.NewestEndDate, databaseInfo.NewestEndDate, DatabaseType.Archive);
                 transaction.Commit();
             }
         }
@@ -242,7 +240,7 @@ namespace TELRAVIK.VLM.DatabaseCommon
                 }
 
                 // Agreement databases get a random id and no end dates.
-                InsertDatabaseInfoRecord(cmd, Guid.NewGuid(), null, null, SQLiteUtils.DatabaseType.Agreement);
+                InsertDatabaseInfoRecord(cmd, Guid.NewGuid(), null, null, DatabaseType.Agreement);
                 transaction.Commit();
             }
         }
@@ -366,7 +364,7 @@ namespace TELRAVIK.VLM.DatabaseCommon
 
                 // No column names are listed, so the row's fields must follow the table's column
                 // order.
-                cmd.CommandText = FormatString("INSERT INTO {0} VALUES ({1})", tableName, string.Join((", "), cmd.Parameters.Cast<SQLiteParameter>().Select(p => p.ParameterName)));
+                cmd.CommandText = FormatString("INSERT INTO {0} VALUES ({1})", tableName, string.Join(", ", cmd.Parameters.Cast<SQLiteParameter>().Select(p => p.ParameterName)));
                 cmd.Prepare();
             }
             else
@@ -422,12 +420,12 @@ namespace TELRAVIK.VLM.DatabaseCommon
         private static string GetConnectionString(string filePath)
         {
             CallerVerification.ThrowIfCallingMethodIsNotLicensing();
-            var connectionString = new SQLiteConnectionStringBuilder
+            var builder = new SQLiteConnectionStringBuilder
             {
                 DataSource = filePath,
                 Password = "DATABASE_PASSWORD_PLACEHOLDER"
             };
-            return connectionString.ConnectionString;
+            return builder.ConnectionString;
         }
         #endregion
     }
