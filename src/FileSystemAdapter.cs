@@ -28,8 +28,7 @@ namespace TELRAVIK.VLM.DatabaseCommon
         {
             // The result counts only the free bytes available to the current user, which can be
             // fewer than the drive's total free space.
-            DriveInfo drive = new DriveInfo(path);
-            return drive.AvailableFreeSpace;
+            return new DriveInfo(path).AvailableFreeSpace;
         }
 
         public void DeleteDirectory(string path, bool recursive)
